@@ -51,10 +51,10 @@ public class RecorderTests
         return output;
     }
 
-    static Type LoadAfresh(string mod, string type)
+    static Type LoadRecorderCoreAfresh(string mod)
     {
         var name = mod.Substring(4);
-        return new AssemblyLoadContext(null).LoadFromAssemblyPath(Path.Combine(Root, mod, "Assemblies", name + ".dll")).GetType(name + "." + type);
+        return new AssemblyLoadContext(null).LoadFromAssemblyPath(Path.Combine(Root, mod, "Assemblies", name + ".dll")).GetType(name + ".RecorderCore");
     }
 
     static string Console(Action action)
@@ -102,9 +102,11 @@ public class RecorderTests
         {
             var addOn = target.Split(':')[0];
             Assert.Equal(repaired.Select(text => $"{addOn} received: {text}"), output.Split('\n').Where(line => line.StartsWith(addOn)));
-            var expected = replies.Zip(repaired).Where(pair => pair.First != "").SelectMany(pair => pair.First == pair.Second
-                ? new[] { $"\"type\": \"ai_raw_cognition\", \"data\": \"{Escape(pair.First)}\", \"ctx\": \"{addOn}\" }}" }
-                : new[] { $"\"type\": \"ai_raw_cognition\", \"data\": \"{Escape(pair.First)}\", \"ctx\": \"{addOn}\" }}", $"\"type\": \"ai_scrubbed_cognition\", \"data\": \"{Escape(pair.Second)}\", \"ctx\": \"{addOn} [Recovery Active]\" }}" });
+            var expected = replies.Zip(repaired).Where(pair => pair.First != "").SelectMany(pair => new[]
+            {
+                $"\"type\": \"ai_raw_cognition\", \"data\": \"{Escape(pair.First)}\", \"ctx\": \"{addOn}\" }}",
+                pair.First == pair.Second ? null : $"\"type\": \"ai_scrubbed_cognition\", \"data\": \"{Escape(pair.Second)}\", \"ctx\": \"{addOn} [Recovery Active]\" }}",
+            }).Where(line => line != null);
             Assert.Equal(expected, log.Where(line => line.Contains($"\"ctx\": \"{addOn}")).Select(line => line.Substring(line.IndexOf("\"type\""))));
         }
     }
@@ -136,24 +138,22 @@ public class RecorderTests
     [Theory, MemberData(nameof(Mods))]
     public void StaticConstructorStartsTheModOnlyWhenItIsActive(string mod, string packageId, string file)
     {
-        var active = Directory.CreateTempSubdirectory();
-        var inactive = Directory.CreateTempSubdirectory();
+        var root = Directory.CreateTempSubdirectory();
         ModLister.AllInstalledMods.Clear();
-        ModLister.AllInstalledMods.Add(new ModMetaData { RootDir = inactive, Active = false, PackageIdPlayerFacing = packageId });
-        ModLister.AllInstalledMods.Add(new ModMetaData { RootDir = active, Active = true, PackageIdPlayerFacing = packageId });
+        ModLister.AllInstalledMods.Add(new ModMetaData { RootDir = root, Active = true, PackageIdPlayerFacing = packageId });
 
-        var output = Console(() => RuntimeHelpers.RunClassConstructor(LoadAfresh(mod, "RecorderCore").TypeHandle));
+        var output = Console(() => RuntimeHelpers.RunClassConstructor(LoadRecorderCoreAfresh(mod).TypeHandle));
 
         Assert.Contains("Recorder Active", output);
-        var log = File.ReadAllText(Path.Combine(active.FullName, "Logs", file));
+        var log = File.ReadAllText(Path.Combine(root.FullName, "Logs", file));
         Assert.Contains($"\"load_order\": [\"{packageId}\"]", log);
         // The add-ons are not loaded in this process, so nothing is attached.
         Assert.DoesNotContain("internal", log);
-        Assert.False(Directory.Exists(Path.Combine(inactive.FullName, "Logs")));
 
-        ModLister.AllInstalledMods.RemoveAt(1);
-        Console(() => RuntimeHelpers.RunClassConstructor(LoadAfresh(mod, "RecorderCore").TypeHandle));
-        Assert.False(Directory.Exists(Path.Combine(inactive.FullName, "Logs")));
+        Directory.Delete(Path.Combine(root.FullName, "Logs"), true);
+        ModLister.AllInstalledMods[0].Active = false;
+        Assert.Empty(Console(() => RuntimeHelpers.RunClassConstructor(LoadRecorderCoreAfresh(mod).TypeHandle)));
+        Assert.False(Directory.Exists(Path.Combine(root.FullName, "Logs")));
     }
 
     [Theory, MemberData(nameof(Mods))]
@@ -161,7 +161,7 @@ public class RecorderTests
     {
         var root = Directory.CreateTempSubdirectory().FullName;
         ModLister.AllInstalledMods.Clear();
-        var core = LoadAfresh(mod, "RecorderCore");
+        var core = LoadRecorderCoreAfresh(mod);
         // Started from the mod constructor, with the folder the game hands it.
         Console(() => Activator.CreateInstance(core.Assembly.GetType(core.Namespace + ".RecorderMod"), new ModContentPack { RootDir = root }));
         var writeToLog = core.GetMethod("WriteToLog");
@@ -185,7 +185,7 @@ public class RecorderTests
         var root = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(root, "Logs"), "a file where the Logs folder belongs");
         ModLister.AllInstalledMods.Clear();
-        var initialize = LoadAfresh(mod, "RecorderCore").GetMethod("Initialize");
+        var initialize = LoadRecorderCoreAfresh(mod).GetMethod("Initialize");
 
         var output = Console(() => initialize.Invoke(null, new object[] { root }));
         Assert.Contains("Warning: ", output);
