@@ -92,9 +92,9 @@ public class RecorderTests
     public void AnalysisRecorderRepairsMalformedRepliesBeforeTheAddOnsGetThem()
     {
         var game = NewGame(Analysis);
-        // Tokens stripped, the {...} part cut out of prose, plain text wrapped, valid JSON passed, empty text ignored.
-        var replies = new[] { "<|im_start|>{\"a\":1}<|im_end|>", "Sure: {\"b\":2} ok", "say \"hi\"", "{\"c\":3}", "" };
-        var repaired = new[] { "{\"a\":1}", "{\"b\":2}", "{ \"response\": \"say \\\"hi\\\"\", \"status\": \"reconstructed_from_raw\" }", "{\"c\":3}", "" };
+        // Tokens stripped, the {...} part cut out of prose, plain text wrapped, valid JSON, an array too, passed, empty text ignored.
+        var replies = new[] { "<|im_start|>{\"a\":1}<|im_end|>", "Sure: {\"b\":2} ok", "say \"hi\"", "{\"c\":3}", "[{\"d\":4},{\"e\":5}]", "" };
+        var repaired = new[] { "{\"a\":1}", "{\"b\":2}", "{ \"response\": \"say \\\"hi\\\"\", \"status\": \"reconstructed_from_raw\" }", "{\"c\":3}", "[{\"d\":4},{\"e\":5}]", "" };
         var output = Run(game, string.Join("\n", replies) + "\n", Analysis);
 
         var log = File.ReadAllLines(Path.Combine(game, Analysis, "Logs", "ai_analysis.jsonl"));

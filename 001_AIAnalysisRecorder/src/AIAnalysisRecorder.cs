@@ -203,7 +203,7 @@ namespace AIAnalysisRecorder
             }
 
             // Example: after stripping, "Sure: {\"a\":1} ok" gives s=6, and only {"a":1} is kept.
-            if (!json.Trim().StartsWith("{"))
+            if (!json.Trim().StartsWith("{") && !json.Trim().StartsWith("["))
             {
                 int s = json.IndexOf('{');
                 int e = json.LastIndexOf('}');
