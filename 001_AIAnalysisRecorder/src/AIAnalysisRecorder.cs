@@ -129,7 +129,7 @@ namespace AIAnalysisRecorder
                         $"\"type\": \"{type}\", " +
                         $"\"data\": \"{Escape(payload)}\"" +
                         (!string.IsNullOrEmpty(context) ? $", \"ctx\": \"{Escape(context)}\"" : "") +
-                        " }" + "\n";
+                        " }\n";
                     using (FileStream fs = new FileStream(_logPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, 4096, FileOptions.WriteThrough))
                     using (StreamWriter sw = new StreamWriter(fs))
                     {
@@ -187,11 +187,10 @@ namespace AIAnalysisRecorder
             if (string.IsNullOrEmpty(json)) return true;
 
             string bridgeName = __originalMethod.DeclaringType?.FullName ?? "Unknown";
-            string raw = json;
             bool wasFixed = false;
 
             // The text is logged before any change so the unmodified input is kept.
-            RecorderCore.WriteToLog("ai_raw_cognition", raw, bridgeName);
+            RecorderCore.WriteToLog("ai_raw_cognition", json, bridgeName);
 
             // AI Cognitive Pipe Recovery Logic
             if (json.Contains("<|"))
