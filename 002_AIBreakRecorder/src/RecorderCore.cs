@@ -21,8 +21,8 @@ namespace AIBreakRecorder
     public class RecorderMod : Mod
     {
         /// <summary>
-        /// The mod constructor usually runs first, so the static constructor below normally finds
-        /// initialization already done.
+        /// Calling Initialize first runs the static constructor below, which starts the recorder
+        /// itself when the mod is active under its identifier; this call then finds it already done.
         /// </summary>
         public RecorderMod(ModContentPack content) : base(content)
         {
